@@ -283,7 +283,7 @@ namespace Windows.Media.SpeechRecognition
                 Complete(SpeechRecognitionResultStatus.TimeoutExceeded);
         }
 
-        // The session completes once, by whichever of a stop, the timeout or a fault comes first.
+        // The session completes once, by whichever of a stop, the timeout or a missing microphone comes first.
         void Complete(SpeechRecognitionResultStatus status)
         {
             var handler = Completed;
