@@ -106,8 +106,8 @@ internal static class Dictate
             if (key(l.LanguageTag) == wanted)
                 return l;
 
-        // Same script, different region.
-        string script = wanted.StartsWith("zh-") ? wanted.Substring(0, 7) : wanted.Split('-')[0];
+        // Same script, different region. A Chinese tag too short to name a script keeps all of it.
+        string script = wanted.StartsWith("zh-") ? wanted.Substring(0, Math.Min(7, wanted.Length)) : wanted.Split('-')[0];
         foreach (var l in supported)
             if (key(l.LanguageTag).StartsWith(script))
                 return l;

@@ -116,6 +116,10 @@ public class DictateTests
         p = Start("--lang fr-FR", "SPEECH_LANGUAGES=de-DE,en-GB");
         Assert.Equal(new[] { "{\"event\":\"error\",\"code\":\"language\",\"message\":\"fr-FR\"}", End }, Read(p, null));
         Assert.Equal(1, Exit(p));
+
+        p = Start("--lang zh-US", "SPEECH_LANGUAGES=de-DE,en-GB");
+        Assert.Equal(new[] { "{\"event\":\"error\",\"code\":\"language\",\"message\":\"zh-US\"}", End }, Read(p, null));
+        Assert.Equal(1, Exit(p));
     }
 
     [Fact]
