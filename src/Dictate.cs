@@ -32,9 +32,9 @@ internal static class Dictate
     static string Q(string s)
     {
         var b = new StringBuilder("\"");
-        foreach (var c0 in s ?? "")
+        foreach (var c in s ?? "")
         {
-            switch (c0)
+            switch (c)
             {
                 case '"':  b.Append("\\\""); break;
                 case '\\': b.Append("\\\\"); break;
@@ -42,8 +42,8 @@ internal static class Dictate
                 case '\r': b.Append("\\r");  break;
                 case '\t': b.Append("\\t");  break;
                 default:
-                    if (c0 < 0x20) b.Append("\\u" + ((int)c0).ToString("x4"));
-                    else b.Append(c0);
+                    if (c < 0x20) b.Append("\\u" + ((int)c).ToString("x4"));
+                    else b.Append(c);
                     break;
             }
         }
