@@ -293,7 +293,7 @@ internal static class Dictate
         return op.GetResults();
     }
 
-    static void Wait(IAsyncAction op, int ms = -1)
+    static void Wait(IAsyncAction op, int ms = Timeout.Infinite)
     {
         var done = new ManualResetEvent(false);
         op.Completed = new AsyncActionCompletedHandler((o, s) => done.Set());
