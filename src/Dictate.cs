@@ -279,9 +279,6 @@ internal static class Dictate
         return "failed";
     }
 
-    // Completion is awaited through a handler first, and the result or error
-    // is only read on a finished operation.
-
     static T Wait<T>(IAsyncOperation<T> op)
     {
         var done = new ManualResetEvent(false);
